@@ -76,7 +76,7 @@ namespace Robotics.Vision.VisionClient
                 _state = new VisionClientState();
                 // The connection is opened only when no initial state was supplied; the TcpClient
                 // constructor blocks until it connects and throws if the server cannot be reached.
-                _state.tcpClient = new TcpClient("blobserver.example", 29913);
+                _state.tcpClient = new TcpClient(System.Environment.GetEnvironmentVariable("VISION_SERVER") ?? "blobserver.example", 29913);
                 Console.WriteLine("Connecting...");
             }
             base.Start();

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Microsoft.Ccr.Core;
+using Microsoft.Dss.Core.DsspHttp;
+using Microsoft.Dss.ServiceModel.Dssp;
+using Microsoft.Dss.Services.Constructor;
+using W3C.Soap;
+using Xunit;
+using Proxy = Robotics.Vision.VisionClient.Proxy;
+
+// The vision server's port is fixed by the service, so no two tests may run at the same time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Robotics.Vision.VisionClient.Tests
+{
+    /// <summary>
+    /// The service as the program joins it: made by the host through the proxy's CreateService and
+    /// called through Proxy.VisionClientOperations and the transforms, against a vision server on
+    /// 127.0.0.1 that answers command 0 with the bytes a test gives and then closes.
+    /// </summary>
+    public class ServiceTests : IDisposable
+    {
+        private readonly TcpListener _server = new TcpListener(IPAddress.Loopback, 29913);
+
+        public ServiceTests()
+        {
+            System.Environment.SetEnvironmentVariable("VISION_SERVER", "127.0.0.1");
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+        }
+
+        private void Serve(params object[] fields)
+        {
+            List<byte> reply = new List<byte>();
+            foreach (object field in fields)
+            {
+                reply.AddRange(field is float ? BitConverter.GetBytes((float)field) : BitConverter.GetBytes((uint)field));
+            }
+            _server.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = _server.AcceptTcpClient())
+                {
+                    byte[] command = new byte[4];
+                    client.GetStream().ReadExactly(command);
+                    if (BitConverter.ToUInt32(command, 0) == 0)
+                    {
+                        client.GetStream().Write(reply.ToArray());
+                    }
+                }
+            });
+        }
+
+        private static Proxy.VisionClientOperations Create()
+        {
+            ServiceHost host = new ServiceHost();
+            CreateResponse created = Assert.IsType<CreateResponse>(Proxy.Contract.CreateService(host.ConstructorPort).Receive());
+            Proxy.VisionClientOperations visionClient = new Proxy.VisionClientOperations();
+            host.Join(visionClient, created.Service);
+            return visionClient;
+        }
+
+        [Fact]
+        public void GetBlobsAnswersEveryBlobTheServerReports()
+        {
+            Serve(2u, 0xFF0000u, 1.5f, 2.25f, 30u, 4u, 5u, 6u, 7u, 0x00FF00u, 8.5f, 9.75f, 100u, 11u, 12u, 13u, 14u);
+            Proxy.getBlobsResponse response = Assert.IsType<Proxy.getBlobsResponse>(Create().getBlobs().Receive());
+            Assert.Equal(2, response.Count);
+            Assert.Equal(2, response.Blobs.Count);
+            Assert.Equal(new object[] { 0xFF0000u, 1.5f, 2.25f, 30u, 4u, 5u, 6u, 7u }, WireTests.Fields(response.Blobs[0]));
+            Assert.Equal(new object[] { 0x00FF00u, 8.5f, 9.75f, 100u, 11u, 12u, 13u, 14u }, WireTests.Fields(response.Blobs[1]));
+        }
+
+        [Fact]
+        public void GetBlobsFaultsWhenTheServerClosesPartWay()
+        {
+            Serve(2u, 0xFF0000u, 1.5f);
+            Fault fault = Assert.IsType<Fault>(Create().getBlobs().Receive());
+            Assert.Equal("Vision server closed the connection before sending all expected data.", fault.Reason);
+        }
+
+        [Fact]
+        public void GetBlobsFaultsOnACountAboveIntMaxValue()
+        {
+            Serve(0x80000000u);
+            Fault fault = Assert.IsType<Fault>(Create().getBlobs().Receive());
+            Assert.Equal("Vision server reported an invalid blob count.", fault.Reason);
+        }
+
+        [Fact]
+        public void CreateServiceFaultsWhenNoServerListens()
+        {
+            Assert.IsType<Fault>(Proxy.Contract.CreateService(new ServiceHost().ConstructorPort).Receive());
+        }
+
+        [Fact]
+        public void GetAndHttpGetAnswerTheState()
+        {
+            Serve();
+            Proxy.VisionClientOperations visionClient = Create();
+            Assert.IsType<Proxy.VisionClientState>(visionClient.Get().Receive());
+            HttpResponseType page = Assert.IsType<HttpResponseType>(visionClient.HttpGet().Receive());
+            Assert.NotNull(Assert.IsType<VisionClientState>(page.Body).tcpClient);
+        }
+
+        [Fact]
+        public void SubscribeIsAnsweredThenSentTheStateAsReplace()
+        {
+            Serve();
+            Port<Proxy.Replace> notifications = new Port<Proxy.Replace>();
+            Assert.IsType<SubscribeResponseType>(Create().Subscribe(notifications).Receive());
+            Assert.Equal(1, notifications.ItemCount);
+        }
+
+        [Fact]
+        public void ReplaceSwapsTheStateAndNotifiesSubscribers()
+        {
+            Serve();
+            Proxy.VisionClientOperations visionClient = Create();
+            Port<Proxy.Replace> notifications = new Port<Proxy.Replace>();
+            visionClient.Subscribe(notifications).Receive();
+            Assert.IsType<DefaultReplaceResponseType>(visionClient.Replace(new Proxy.VisionClientState()).Receive());
+            Assert.Equal(2, notifications.ItemCount);
+            HttpResponseType page = Assert.IsType<HttpResponseType>(visionClient.HttpGet().Receive());
+            Assert.Null(Assert.IsType<VisionClientState>(page.Body).tcpClient);
+        }
+
+        [Fact]
+        public void LookupIsAnsweredAndDropEndsTheService()
+        {
+            Serve();
+            Proxy.VisionClientOperations visionClient = Create();
+            Assert.IsType<LookupResponse>(visionClient.DsspDefaultLookup().Receive());
+            Assert.IsType<DefaultDropResponseType>(visionClient.DsspDefaultDrop().Receive());
+            Assert.Throws<InvalidOperationException>(() => visionClient.Get().Receive());
+        }
+    }
+}
