@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
+using System.Threading;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.DsspHttp;
 using Microsoft.Dss.ServiceModel.Dssp;
@@ -43,7 +43,8 @@ namespace Robotics.Vision.VisionClient.Tests
                 reply.AddRange(field is float ? BitConverter.GetBytes((float)field) : BitConverter.GetBytes((uint)field));
             }
             _server.Start();
-            Task.Run(() =>
+            // A thread of its own: a server the service never asks keeps it waiting to the end.
+            new Thread(() =>
             {
                 using (TcpClient client = _server.AcceptTcpClient())
                 {
@@ -54,7 +55,7 @@ namespace Robotics.Vision.VisionClient.Tests
                         client.GetStream().Write(reply.ToArray());
                     }
                 }
-            });
+            }) { IsBackground = true }.Start();
         }
 
         private static Proxy.VisionClientOperations Create()
