@@ -79,6 +79,14 @@ namespace Microsoft.Ccr.Core
             return group;
         }
 
+        /// <summary>
+        /// Attaches the same run to each of the ports, as one group.
+        /// </summary>
+        internal static Attachment[] Attach(IPort[] ports, Action<object> run, bool persist, Action fired)
+        {
+            return Attach(ports, Array.ConvertAll(ports, port => run), persist, fired);
+        }
+
         internal void Take(object item)
         {
             if (!_persist)
@@ -204,7 +212,7 @@ namespace Microsoft.Ccr.Core
         {
             object reply = null;
             IPort[] ports = Ports;
-            Attachment[] group = Attachment.Attach(ports, Array.ConvertAll(ports, port => (Action<object>)(item => reply = item)), false, null);
+            Attachment[] group = Attachment.Attach(ports, item => reply = item, false, null);
             if (group[0].Active)
             {
                 group[0].Stop();

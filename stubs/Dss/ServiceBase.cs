@@ -125,7 +125,7 @@ namespace Microsoft.Dss.ServiceModel.DsspServiceBase
 
         private void AttachHandler(Type messageType, Func<DsspOperation, IEnumerator<ITask>> run)
         {
-            Attachment.Attach(new IPort[] { _mainPort[messageType] }, new Action<object>[] { item => Handle((DsspOperation)item, run) }, true, null);
+            Attachment.Attach(new IPort[] { _mainPort[messageType] }, item => Handle((DsspOperation)item, run), true, null);
         }
 
         /// <summary>

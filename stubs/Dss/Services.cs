@@ -115,7 +115,7 @@ namespace Microsoft.Dss.Services.Constructor
 
         public ServiceHost()
         {
-            Attachment.Attach(new IPort[] { _constructorPort }, new Action<object>[] { item => Answer((Create)item) }, true, null);
+            Attachment.Attach(new IPort[] { _constructorPort }, item => Answer((Create)item), true, null);
         }
 
         public ConstructorPort ConstructorPort
@@ -170,7 +170,7 @@ namespace Microsoft.Dss.Services.Constructor
             PortSet target = (PortSet)ServiceDirectory.Find(service);
             foreach (IPort port in proxy.Ports)
             {
-                Attachment.Attach(new IPort[] { port }, new Action<object>[] { item => Forward((DsspOperation)item, target, proxy) }, true, null);
+                Attachment.Attach(new IPort[] { port }, item => Forward((DsspOperation)item, target, proxy), true, null);
             }
         }
 
@@ -183,7 +183,7 @@ namespace Microsoft.Dss.Services.Constructor
                 ((ISubscribe)operation).NotificationPort = new NotificationForwarder(subscribe.NotificationPort, proxy);
             }
             IPort[] replies = operation.Responses.Ports;
-            Attachment.Attach(replies, Array.ConvertAll(replies, port => (Action<object>)(reply => proxyOperation.Responses.PostUnknownType(TransformBase.Apply(reply)))), false, null);
+            Attachment.Attach(replies, reply => proxyOperation.Responses.PostUnknownType(TransformBase.Apply(reply)), false, null);
             service.PostUnknownType(operation);
         }
 
