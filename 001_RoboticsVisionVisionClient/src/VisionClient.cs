@@ -74,7 +74,10 @@ namespace Robotics.Vision.VisionClient
             if (_state == null)
             {
                 _state = new VisionClientState();
-                // The connection is opened only when no initial state was supplied; the TcpClient
+            }
+            if (_state.tcpClient == null)
+            {
+                // The connection is opened whenever the state, given or new, carries none; the TcpClient
                 // constructor blocks until it connects and throws if the server cannot be reached.
                 _state.tcpClient = new TcpClient(System.Environment.GetEnvironmentVariable("VISION_SERVER") ?? "blobserver.example", 29913);
                 Console.WriteLine("Connecting...");
@@ -99,8 +102,16 @@ namespace Robotics.Vision.VisionClient
         [ServiceHandler(ServiceHandlerBehavior.Exclusive)]
         public virtual IEnumerator<ITask> ReplaceHandler(Replace replace)
         {
-            // Replace swaps in the supplied state, including its TcpClient, so later blob requests
-            // use whatever connection the new state carries.
+            // Replace swaps in the supplied state. A state that carries no TcpClient, as one read from
+            // a message, keeps the live connection; one that carries its own closes the one it replaces.
+            if (replace.Body.tcpClient == null)
+            {
+                replace.Body.tcpClient = _state.tcpClient;
+            }
+            else if (replace.Body.tcpClient != _state.tcpClient)
+            {
+                _state.tcpClient.Close();
+            }
             _state = replace.Body;
             replace.ResponsePort.Post(DefaultReplaceResponseType.Instance);
             SendNotification<Replace>(_subMgr, replace);
@@ -127,7 +138,7 @@ namespace Robotics.Vision.VisionClient
 
         #region get_blobs
 
-        [ServiceHandler(ServiceHandlerBehavior.Concurrent)]
+        [ServiceHandler(ServiceHandlerBehavior.Exclusive)]
         public IEnumerator<ITask> getBlobsHandler(getBlobs message)
         {
             // A new handler object is made for each request, so its response port and counters are
@@ -343,9 +354,8 @@ namespace Robotics.Vision.VisionClient
                     DsspResponsePort<getBlobsResponse> responsePort)
             {
                 this._responsePort = responsePort;
-                // All requests share the one connection held in state, and this handler is
-                // concurrent, so two overlapping requests could interleave their bytes on the
-                // stream.
+                // All requests share the one connection held in state, so this handler is exclusive:
+                // two requests never interleave their bytes on the stream.
                 var stream = State.tcpClient.GetStream();
                 UInt32 command = 0;
                 // Command 0 requests the blob list; it is sent as four bytes in the machine's own

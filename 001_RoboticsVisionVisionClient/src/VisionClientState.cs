@@ -12,7 +12,7 @@ namespace Robotics.Vision.VisionClient
     {
         /// <summary>
         /// The live connection to the vision server. Handlers read it through the state, so
-        /// replacing the state also replaces the connection.
+        /// replacing the state with one that carries a connection also replaces the connection.
         /// </summary>
         public TcpClient tcpClient = null;
     }

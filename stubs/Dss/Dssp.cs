@@ -94,12 +94,20 @@ namespace Microsoft.Dss.Core.Attributes
 
     /// <summary>
     /// Marks a handler that Start attaches to the port of its message type; the stand-in runs every
-    /// handler on the posting thread, whatever its behavior.
+    /// handler on the posting thread, an exclusive one alone, concurrent ones side by side.
     /// </summary>
     public class ServiceHandlerAttribute : Attribute
     {
+        private readonly ServiceHandlerBehavior _behavior;
+
         public ServiceHandlerAttribute(ServiceHandlerBehavior behavior)
         {
+            _behavior = behavior;
+        }
+
+        internal ServiceHandlerBehavior Behavior
+        {
+            get { return _behavior; }
         }
     }
 }

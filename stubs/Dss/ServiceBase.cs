@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
@@ -68,6 +69,7 @@ namespace Microsoft.Dss.ServiceModel.DsspServiceBase
     {
         private readonly ServiceEnvironment _environment = new ServiceEnvironment();
         private PortSet _mainPort;
+        private readonly ReaderWriterLockSlim _interleave = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
         public DsspServiceBase(DsspServiceCreationPort creationPort)
         {
@@ -103,19 +105,20 @@ namespace Microsoft.Dss.ServiceModel.DsspServiceBase
             }
             foreach (MethodInfo method in GetType().GetMethods())
             {
-                if (method.IsDefined(typeof(ServiceHandlerAttribute), true))
+                ServiceHandlerAttribute attribute = method.GetCustomAttribute<ServiceHandlerAttribute>(true);
+                if (attribute != null)
                 {
                     MethodInfo handler = method;
-                    AttachHandler(method.GetParameters()[0].ParameterType,
+                    AttachHandler(method.GetParameters()[0].ParameterType, attribute.Behavior == ServiceHandlerBehavior.Exclusive,
                         operation => (IEnumerator<ITask>)handler.Invoke(this, BindingFlags.DoNotWrapExceptions, null, new object[] { operation }, null));
                 }
             }
-            AttachHandler(typeof(DsspDefaultLookup), operation =>
+            AttachHandler(typeof(DsspDefaultLookup), false, operation =>
             {
                 ((DsspDefaultLookup)operation).ResponsePort.Post(new LookupResponse());
                 return null;
             });
-            AttachHandler(typeof(DsspDefaultDrop), operation =>
+            AttachHandler(typeof(DsspDefaultDrop), true, operation =>
             {
                 ((DsspDefaultDrop)operation).ResponsePort.Post(new DefaultDropResponseType());
                 _mainPort.DetachAll();
@@ -123,15 +126,43 @@ namespace Microsoft.Dss.ServiceModel.DsspServiceBase
             });
         }
 
-        private void AttachHandler(Type messageType, Func<DsspOperation, IEnumerator<ITask>> run)
+        private void AttachHandler(Type messageType, bool exclusive, Func<DsspOperation, IEnumerator<ITask>> run)
         {
-            Attachment.Attach(new IPort[] { _mainPort[messageType] }, item => Handle((DsspOperation)item, run), true, null);
+            Attachment.Attach(new IPort[] { _mainPort[messageType] }, item => Handle((DsspOperation)item, exclusive, run), true, null);
         }
 
         /// <summary>
-        /// Runs a handler for the operation; what it throws is answered as a Fault with its message.
+        /// Runs a handler for the operation, holding the service alone while an exclusive one runs on
+        /// this thread; what it throws is answered as a Fault with its message.
         /// </summary>
-        private static void Handle(DsspOperation operation, Func<DsspOperation, IEnumerator<ITask>> run)
+        private void Handle(DsspOperation operation, bool exclusive, Func<DsspOperation, IEnumerator<ITask>> run)
+        {
+            if (exclusive)
+            {
+                _interleave.EnterWriteLock();
+            }
+            else
+            {
+                _interleave.EnterReadLock();
+            }
+            try
+            {
+                Run(operation, run);
+            }
+            finally
+            {
+                if (exclusive)
+                {
+                    _interleave.ExitWriteLock();
+                }
+                else
+                {
+                    _interleave.ExitReadLock();
+                }
+            }
+        }
+
+        private static void Run(DsspOperation operation, Func<DsspOperation, IEnumerator<ITask>> run)
         {
             ISubscribe subscribe = operation as ISubscribe;
             if (subscribe != null && subscribe.NotificationPort != null)

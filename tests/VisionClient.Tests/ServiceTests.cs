@@ -79,6 +79,39 @@ namespace Robotics.Vision.VisionClient.Tests
         }
 
         [Fact]
+        public void GetBlobsAskedTwiceAtOnceSharesTheConnectionInTurn()
+        {
+            _server.Start();
+            // The server answers a command only if no other has come in the 300 ms after it, else
+            // it closes: the two requests must take the one connection one after the other.
+            new Thread(() =>
+            {
+                using (TcpClient client = _server.AcceptTcpClient())
+                {
+                    byte[] command = new byte[4];
+                    for (int i = 0; i < 2 && client.GetStream().ReadAtLeast(command, 4, false) == 4; i++)
+                    {
+                        Thread.Sleep(300);
+                        if (client.Available > 0)
+                        {
+                            return;
+                        }
+                        client.GetStream().Write(BitConverter.GetBytes(0u));
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            Proxy.VisionClientOperations visionClient = Create();
+            object[] replies = new object[2];
+            Barrier together = new Barrier(2);
+            Thread second = new Thread(() => { together.SignalAndWait(); replies[1] = visionClient.getBlobs().Receive(); });
+            second.Start();
+            together.SignalAndWait();
+            replies[0] = visionClient.getBlobs().Receive();
+            second.Join();
+            Assert.All(replies, reply => Assert.IsType<Proxy.getBlobsResponse>(reply));
+        }
+
+        [Fact]
         public void GetBlobsFaultsWhenTheServerClosesPartWay()
         {
             Serve(2u, 0xFF0000u, 1.5f);
@@ -122,14 +155,14 @@ namespace Robotics.Vision.VisionClient.Tests
         [Fact]
         public void ReplaceSwapsTheStateAndNotifiesSubscribers()
         {
-            Serve();
+            Serve(1u, 0xFFu, 1f, 2f, 3u, 4u, 5u, 6u, 7u);
             Proxy.VisionClientOperations visionClient = Create();
             Port<Proxy.Replace> notifications = new Port<Proxy.Replace>();
             visionClient.Subscribe(notifications).Receive();
             Assert.IsType<DefaultReplaceResponseType>(visionClient.Replace(new Proxy.VisionClientState()).Receive());
             Assert.Equal(2, notifications.ItemCount);
-            HttpResponseType page = Assert.IsType<HttpResponseType>(visionClient.HttpGet().Receive());
-            Assert.Null(Assert.IsType<VisionClientState>(page.Body).tcpClient);
+            // The state from the message carries no connection; the service keeps its live one.
+            Assert.Equal(1, Assert.IsType<Proxy.getBlobsResponse>(visionClient.getBlobs().Receive()).Count);
         }
 
         [Fact]
