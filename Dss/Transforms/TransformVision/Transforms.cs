@@ -25,8 +25,7 @@ namespace Dss.Transforms.TransformVision
         {
             // The proxy state is not read at all; a fresh, default source state is returned on
             // every call, so any field set on the proxy side is dropped here.
-            Robotics.Vision.VisionClient.VisionClientState result = new Robotics.Vision.VisionClient.VisionClientState();
-            return result;
+            return new Robotics.Vision.VisionClient.VisionClientState();
         }
 
         /// <summary>
@@ -51,8 +50,7 @@ namespace Dss.Transforms.TransformVision
         {
             // The input is never examined; each call yields a new default request, so the request
             // carries no data across this boundary.
-            Robotics.Vision.VisionClient.getBlobsRequest result = new Robotics.Vision.VisionClient.getBlobsRequest();
-            return result;
+            return new Robotics.Vision.VisionClient.getBlobsRequest();
         }
 
         /// <summary>

@@ -143,8 +143,7 @@ namespace Robotics.Vision.VisionClient
         {
             // A new handler object is made for each request, so its response port and counters are
             // never shared between requests.
-            GetBlobsMessageHandler handler = new GetBlobsMessageHandler(this, Environment.TaskQueue);
-            return handler.RunHandler(message.Body, message.ResponsePort);
+            return new GetBlobsMessageHandler(this, Environment.TaskQueue).RunHandler(message.Body, message.ResponsePort);
         }
 
         #region Helper methods and classes
@@ -387,28 +386,28 @@ namespace Robotics.Vision.VisionClient
 
                     //color
                     ReadFull(stream, data, 4);
-                    b.color = (uint)BitConverter.ToUInt32(data, 0);
+                    b.color = BitConverter.ToUInt32(data, 0);
                     //cx
                     ReadFull(stream, data, 4);
-                    b.cx = (float)BitConverter.ToSingle(data, 0);
+                    b.cx = BitConverter.ToSingle(data, 0);
                     //cy
                     ReadFull(stream, data, 4);
-                    b.cy = (float)BitConverter.ToSingle(data, 0);
+                    b.cy = BitConverter.ToSingle(data, 0);
                     //area
                     ReadFull(stream, data, 4);
-                    b.area = (uint)BitConverter.ToUInt32(data, 0); 
+                    b.area = BitConverter.ToUInt32(data, 0); 
                     //x1
                     ReadFull(stream, data, 4);
-                    b.x1 = (uint)BitConverter.ToUInt32(data, 0);
+                    b.x1 = BitConverter.ToUInt32(data, 0);
                     //y1
                     ReadFull(stream, data, 4);
-                    b.y1 = (uint)BitConverter.ToUInt32(data, 0);
+                    b.y1 = BitConverter.ToUInt32(data, 0);
                     //x2
                     ReadFull(stream, data, 4);
-                    b.x2 = (uint)BitConverter.ToUInt32(data, 0);
+                    b.x2 = BitConverter.ToUInt32(data, 0);
                     //y2
                     ReadFull(stream, data, 4);
-                    b.y2 = (uint)BitConverter.ToUInt32(data, 0);
+                    b.y2 = BitConverter.ToUInt32(data, 0);
 
                     blobs.Add(b);
                 }

@@ -165,7 +165,7 @@ namespace Robotics.Vision.VisionClient.Proxy
 				typedTarget.Blobs = new List<Blob>();
 				foreach (Blob tempBlobs in this.Blobs)
 				{
-					typedTarget.Blobs.Add((Blob)(tempBlobs == null ? null : (Blob)((Microsoft.Dss.Core.IDssSerializable)tempBlobs).Clone()));
+					typedTarget.Blobs.Add(tempBlobs == null ? null : (Blob)tempBlobs.Clone());
 				}
 			}
 			typedTarget.Count = this.Count;
@@ -184,7 +184,7 @@ namespace Robotics.Vision.VisionClient.Proxy
 				cloned.Blobs = new List<Blob>();
 				foreach (Blob tempBlobs in this.Blobs)
 				{
-					cloned.Blobs.Add((Blob)(tempBlobs == null ? null : (Blob)((Microsoft.Dss.Core.IDssSerializable)tempBlobs).Clone()));
+					cloned.Blobs.Add(tempBlobs == null ? null : (Blob)tempBlobs.Clone());
 				}
 			}
 			cloned.Count = this.Count;
