@@ -47,26 +47,26 @@ namespace Robotics.Vision.VisionClient.Proxy
         /// <summary>
         /// Creates a new instance of the service, and returns a response port of type Microsoft.Dss.ServiceModel.Dssp.CreateResponse
         /// </summary>
-        /// <param name="contructorServicePort">The Constructor Port</param>
+        /// <param name="constructorServicePort">The Constructor Port</param>
         /// <returns>A DsspResponsePort on which to wait for valid responses</returns>
-        public static Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse> CreateService(Microsoft.Dss.Services.Constructor.ConstructorPort contructorServicePort, params Microsoft.Dss.ServiceModel.Dssp.PartnerType[] partners)
+        public static Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse> CreateService(Microsoft.Dss.Services.Constructor.ConstructorPort constructorServicePort, params Microsoft.Dss.ServiceModel.Dssp.PartnerType[] partners)
         {
             Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse> response = new Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse>();
             Microsoft.Dss.ServiceModel.Dssp.ServiceInfoType serviceInfo = new Microsoft.Dss.ServiceModel.Dssp.ServiceInfoType(Identifier, null);
             if (partners != null) serviceInfo.PartnerList = new List<Microsoft.Dss.ServiceModel.Dssp.PartnerType>(partners);
             Microsoft.Dss.Services.Constructor.Create create = new Microsoft.Dss.Services.Constructor.Create(serviceInfo, response);
-            contructorServicePort.Post(create);
+            constructorServicePort.Post(create);
             return response;
         }
 		
         /// <summary>
         /// Creates a new instance of the service, and returns a response port of type Microsoft.Dss.ServiceModel.Dssp.CreateResponse
         /// </summary>
-        /// <param name="contructorServicePort">The Constructor Port</param>
+        /// <param name="constructorServicePort">The Constructor Port</param>
         /// <returns>A DsspResponsePort on which to wait for valid responses</returns>
-        public static Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse> CreateService(Microsoft.Dss.Services.Constructor.ConstructorPort contructorServicePort)
+        public static Microsoft.Dss.ServiceModel.Dssp.DsspResponsePort<Microsoft.Dss.ServiceModel.Dssp.CreateResponse> CreateService(Microsoft.Dss.Services.Constructor.ConstructorPort constructorServicePort)
         {
-            return CreateService(contructorServicePort, (PartnerType[])null);
+            return CreateService(constructorServicePort, (PartnerType[])null);
         }
     }
 }

@@ -163,9 +163,9 @@ namespace Robotics.Vision.VisionClient.Proxy
 			if (this.Blobs != null)
 			{
 				typedTarget.Blobs = new List<Blob>();
-				foreach (Blob tempBlobs in this.Blobs)
+				foreach (Blob blob in this.Blobs)
 				{
-					typedTarget.Blobs.Add(tempBlobs == null ? null : (Blob)tempBlobs.Clone());
+					typedTarget.Blobs.Add(blob == null ? null : (Blob)blob.Clone());
 				}
 			}
 			typedTarget.Count = this.Count;
@@ -182,9 +182,9 @@ namespace Robotics.Vision.VisionClient.Proxy
 			if (this.Blobs != null)
 			{
 				cloned.Blobs = new List<Blob>();
-				foreach (Blob tempBlobs in this.Blobs)
+				foreach (Blob blob in this.Blobs)
 				{
-					cloned.Blobs.Add(tempBlobs == null ? null : (Blob)tempBlobs.Clone());
+					cloned.Blobs.Add(blob == null ? null : (Blob)blob.Clone());
 				}
 			}
 			cloned.Count = this.Count;
